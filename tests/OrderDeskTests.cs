@@ -98,8 +98,8 @@ public class OrderDeskTests {
         Assert.Equal("456",XDocument.Load(path).Root.Elements("order").Single(x=>(string)x.Attribute("id")=="self-check").Element("amount").Value);
     }
     [Fact] public void CaptureWritesAPngOfTheWindow(){
-        var dir=Path.GetDirectoryName(NewPath());var png=Path.Combine(dir,"window.png");
-        Assert.Equal(0,OrderDesk.Main(new[]{"--data",Path.Combine(dir,"orders.xml"),"--capture",png}));
+        var path=NewPath();var png=Path.Combine(Path.GetDirectoryName(path),"window.png");
+        Assert.Equal(0,OrderDesk.Main(new[]{"--data",path,"--capture",png}));
         using(var img=Image.FromFile(png)){Assert.Equal(new Size(1200,790),img.Size);Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid,img.RawFormat.Guid);}
     }
     [Fact] public void ValidateKeepsItsBounds(){
