@@ -78,7 +78,7 @@ public class OrderDeskTests {
     [Fact] public void DoubleClickEditsTheOrderInPlace(){
         var path=Seed(Row("a","Logo","Alpha","در حال اجرا",5),Row("b","Shop","Beta","تحویل شده",7));string shown=null;
         using(var form=Open(path)){
-            var grid=Find<DataGridView>(form);DoubleClick(grid,-1);Assert.Single(Application.OpenForms.Cast<Form>());
+            var grid=Find<DataGridView>(form);Drive(()=>DoubleClick(grid,-1));
             Drive(()=>DoubleClick(grid,1),(Dialog,d=>{shown=d.Controls.OfType<TextBox>().First().Text;d.Controls.OfType<NumericUpDown>().Single().Value=9999;Find<Button>(d,"ذخیره سفارش نمایشی").PerformClick();}));
             Assert.Equal("Shop",shown);Assert.Equal(9999L.ToString("N0"),grid.Rows[1].Cells[3].Value);
         }
